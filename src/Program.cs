@@ -15,6 +15,16 @@ using System.IO.Compression;
 using System.Diagnostics;
 namespace GeneralsLauncher
 {
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new LauncherForm());
+        }
+    }
     public sealed class Settings
     {
         public bool online;
