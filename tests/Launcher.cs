@@ -1,6 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -66,6 +69,59 @@ namespace GeneralsLauncher.Tests
             var path = Path.Combine(Path.GetTempPath(), "launcher-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(path);
             return path;
+        }
+    }
+
+    /// <summary>
+    /// stubs/release-server.py: publishes a release into its own folder and serves it on a free
+    /// localhost port until disposed.
+    /// </summary>
+    sealed class ReleaseServer : IDisposable
+    {
+        public static readonly string Stubs = FindStubs();
+        public readonly string Folder = Launcher.Temporary();
+        public readonly int Port;
+        readonly Process serving;
+        public ReleaseServer(string version = "1.0")
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(); Port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+            Publish(version);
+            serving = Start("python3", Path.Combine(Stubs, "release-server.py"), "serve", Folder, Port.ToString());
+            // The server prints its URL once it listens.
+            serving.StandardOutput.ReadLine();
+        }
+        public string Url { get { return "https://localhost:" + Port + "/release.json"; } }
+        public void Publish(string version) { Run("python3", Path.Combine(Stubs, "release-server.py"), "publish", version, Folder, Port.ToString()); }
+        /// <summary>
+        /// A game folder made from the published package, as an install leaves it.
+        /// </summary>
+        public string Game()
+        {
+            var game = Path.Combine(Launcher.Temporary(), "game");
+            System.IO.Compression.ZipFile.ExtractToDirectory(Directory.GetFiles(Folder, "client-*.zip").Single(), game);
+            return game;
+        }
+        public void Dispose() { serving.Kill(); serving.WaitForExit(); }
+
+        public static Process Start(string file, params string[] arguments)
+        {
+            var info = new ProcessStartInfo(file, string.Join(" ", arguments.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true };
+            return Process.Start(info);
+        }
+        public static void Run(string file, params string[] arguments)
+        {
+            using (var process = Start(file, arguments))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0) throw new InvalidOperationException(file + " завершился с кодом " + process.ExitCode);
+            }
+        }
+        static string FindStubs()
+        {
+            for (var folder = AppDomain.CurrentDomain.BaseDirectory; ; folder = Path.GetDirectoryName(folder))
+                if (Directory.Exists(Path.Combine(folder, "stubs"))) return Path.Combine(folder, "stubs");
         }
     }
 }
