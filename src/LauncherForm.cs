@@ -147,10 +147,10 @@ sealed class LauncherForm : Form {
                 // The archive is verified before extraction, and a cancel pressed during
                 // verification is noticed right after it.
                 status.Text="Проверка загруженного архива…"; await Task.Run(() => Updates.VerifyPackage(archive,release)); cancellation.Token.ThrowIfCancellationRequested();
-                var payload=Path.Combine(staging,"payload"); IProgress<int> extractionProgress=new Progress<int>(p => { progress.Value=p; status.Text="Распаковка: "+p+"%"; });
-                // The Progress object is created on the UI thread, so reports from the background
-                // extraction update the bar on that thread.
-                await Task.Run(() => Updates.ExtractPackage(archive,payload,release.unpackedBytes,percent => extractionProgress.Report(percent),cancellation.Token),cancellation.Token);
+                var payload=Path.Combine(staging,"payload"); Action<int> extractionProgress=p => { progress.Value=p; status.Text="Распаковка: "+p+"%"; };
+                // Reports from the background extraction run on the UI thread and are waited for,
+                // so none arrives after the extraction has ended and overwrites the final status.
+                await Task.Run(() => Updates.ExtractPackage(archive,payload,release.unpackedBytes,percent => Invoke(extractionProgress,percent),cancellation.Token),cancellation.Token);
                 foreach (var required in new[]{"generalszh.exe","MapsZH.big","TexturesZH.big","INIZH.big","ZH_Generals/INI.big"})
                     if (!File.Exists(Path.Combine(payload,required))) throw new InvalidDataException("В установочном пакете отсутствует "+required);
                 Updates.VerifyEngine(Path.Combine(payload,"generalszh.exe"),release);
