@@ -84,8 +84,7 @@ namespace GeneralsLauncher.Tests
         readonly Process serving;
         public ReleaseServer(string version = "1.0")
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start(); Port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+            Port = FreePort();
             Publish(version);
             serving = Start("python3", Path.Combine(Stubs, "release-server.py"), "serve", Folder, Port.ToString());
             // The server prints its URL once it listens.
@@ -104,6 +103,12 @@ namespace GeneralsLauncher.Tests
         }
         public void Dispose() { serving.Kill(); serving.WaitForExit(); }
 
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
+        }
         public static Process Start(string file, params string[] arguments)
         {
             var info = new ProcessStartInfo(file, string.Join(" ", arguments.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true };
