@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -55,8 +54,8 @@ sealed class LauncherForm : Form {
         status=new Label(); status.SetBounds(28,490,544,65); Controls.Add(status);
         // The Play button installs when the game files are absent, which is why SetBusy relabels
         // it.
-        play.Click += async delegate { if (IsInstalled) RunGuarded(LaunchGame); else await (InstallGame()); };
-        update.Click += async delegate { await (UpdateGame()); };
+        play.Click += async delegate { if (IsInstalled) RunGuarded(LaunchGame); else await InstallGame(); };
+        update.Click += async delegate { await UpdateGame(); };
         rollback.Click += delegate { RunGuarded(Rollback); };
         cancel.Click += delegate { if (cancellation!=null) cancellation.Cancel(); };
         browse.Click += delegate { RunGuarded(ChooseDirectory); };

@@ -165,7 +165,7 @@ namespace GeneralsLauncher
                     // Bits 16 and up of ExternalAttributes carry the Unix mode; a file-type field
                     // of 0xA000 marks a symbolic link, so link entries are refused along with
                     // rooted and drive-qualified names.
-                    if (name.StartsWith("/", StringComparison.Ordinal) || name.IndexOf(':') >= 0 || (((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000))
+                    if (name.StartsWith("/", StringComparison.Ordinal) || name.IndexOf(':') >= 0 || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000)
                         throw new InvalidDataException("Недопустимый путь или ссылка в архиве.");
                     foreach (string part in name.Split('/'))
                     {
